@@ -13,6 +13,14 @@ namespace Fdt1DtmHost.Dispatcher
 
             throw new System.ServiceModel.FaultException<FAOperationFault>(operationFault);
         }
+        protected void ThrowFaultException(System.Exception ex)
+        {
+            ThrowFaultException(ex, System.Guid.Empty);
+        }
+        protected void ThrowFaultException(System.Exception ex, System.Guid sessionId)
+        {
+            ThrowFaultException(ex, sessionId, string.Empty, string.Empty, string.Empty, FA.ErrorCriticality.Error);
+        }
         protected void ThrowFaultException(System.Exception ex, System.Guid sessionId, string descriptionId, string reasonId, string remedyId, FA.ErrorCriticality criticality, FA.ErrorType errorType = FA.ErrorType.ERR_SYSTEM)
         {
             descriptionId = string.IsNullOrEmpty(descriptionId) ? "ID_DEFAULT_EXCEPTION_DESC" : descriptionId;
