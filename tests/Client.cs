@@ -69,6 +69,20 @@ namespace Fdt1DtmHost.Tests
             return proxy;
         }
 
+        public static readonly FADeviceTypeInfo PressureType = new FADeviceTypeInfo { TypeId = "PT-100", Name = "Pressure transmitter" };
+
+        /// <summary>Prepares and loads a device instance with three parameters; answers the proxy it used.</summary>
+        public IFADevInstanceMgmt LoadDevice(string tag, string dtmProgId = "Acme.PressureDtm")
+        {
+            var devices = Open<IFADevInstanceMgmt>("FADevInstanceMgmt");
+            devices.Initialize(SessionId);
+            var parameters = new Dictionary<string, string> { { "Range", "0-10" }, { "Unit", "bar" }, { "Damping", "0.5" } };
+            devices.EndCheckAndPrepareLoad(devices.BeginCheckAndPrepareLoad(SessionId, tag, "Label of " + tag, new FADevicePathInfo(), PressureType,
+                new FADtmInfo { ProgId = dtmProgId }, new FAInstanceConfig(), new FAInstanceDataInfo { Parameters = parameters }, null, null));
+            devices.EndLoadInstance(devices.BeginLoadInstance(SessionId, tag, null, null));
+            return devices;
+        }
+
         public void Dispose()
         {
             foreach (var factory in factories)

@@ -83,6 +83,11 @@ namespace Fdt1DtmHost.Handler
             {
                 handler(uniqueDeviceTag, functions);
             }
+
+            if (Callback != null)
+            {
+                Callback.OnFunctionChanged(sessionId, uniqueDeviceTag, functions);
+            }
         }
 
         public void OnInstanceDataStateChanged(Guid sessionId, string uniqueDeviceTag, InstanceDataState instanceDataState)
