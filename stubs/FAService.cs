@@ -575,7 +575,6 @@ namespace FAService.FDT1Services
     }
 
     [ServiceContract]
-    [ServiceKnownType(typeof(UiFunction))]
     public interface IDtmUiContextFunctionsServicesCallback
     {
         [OperationContract(IsOneWay = true)]
@@ -600,9 +599,11 @@ namespace FAService.FDT1Services
         void OnDocumentReadyEvent(string uniqueDeviceTag, Uri documentPath, string mediaType, string label);
 
         [OperationContract(IsOneWay = true)]
+        [ServiceKnownType(typeof(UiFunction))]
         void OnDisplayModalUiFunctionEvent(string uniqueDeviceTag, Guid uiPluginId, object dtmUiFunction, Guid invokeId, string title);
 
         [OperationContract(IsOneWay = true)]
+        [ServiceKnownType(typeof(UiFunction))]
         void OnDisplayNonModalUiFunctionEvent(string uniqueDeviceTag, Guid uiPluginId, object dtmUiFunction, Guid invokeId, string title);
     }
 }

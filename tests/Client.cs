@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using System.Windows;
 using FA;
@@ -63,6 +65,13 @@ namespace Fdt1DtmHost.Tests
             NetNamedPipeBinding binding;
             WCFConfigHelper.GetNetPipeBinding(out binding);
             var factory = new DuplexChannelFactory<T>(new InstanceContext(Callbacks), binding, WCFConfigHelper.GetEndPointAddress(BindingType.NetPipeBinding, "localhost", hostId, service));
+            foreach (OperationDescription operation in factory.Endpoint.Contract.Operations)
+            {
+                // Mono's formatter drops the known types of a non-async operation: hand them in through the serializer.
+                var serializer = operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
+                operation.Behaviors.Remove(serializer);
+                operation.Behaviors.Add(new KnownTypesSerializer(operation));
+            }
             factories.Add(factory);
             T proxy = factory.CreateChannel();
             ((ICommunicationObject)proxy).Open();
@@ -74,6 +83,8 @@ namespace Fdt1DtmHost.Tests
         /// <summary>Prepares and loads a device instance with three parameters; answers the proxy it used.</summary>
         public IFADevInstanceMgmt LoadDevice(string tag, string dtmProgId = "Acme.PressureDtm")
         {
+            // The DTM context created by the load keeps the UI context client's callback.
+            Open<IDtmUiContextFunctionsServices>("DtmUiContextFunctionsServices").Initialize(SessionId);
             var devices = Open<IFADevInstanceMgmt>("FADevInstanceMgmt");
             devices.Initialize(SessionId);
             var parameters = new Dictionary<string, string> { { "Range", "0-10" }, { "Unit", "bar" }, { "Damping", "0.5" } };
@@ -89,6 +100,21 @@ namespace Fdt1DtmHost.Tests
             {
                 try { factory.Close(); } catch (Exception) { factory.Abort(); }
             }
+        }
+    }
+
+    public class KnownTypesSerializer : DataContractSerializerOperationBehavior
+    {
+        private readonly OperationDescription operation;
+
+        public KnownTypesSerializer(OperationDescription operation) : base(operation)
+        {
+            this.operation = operation;
+        }
+
+        public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
+        {
+            return base.CreateSerializer(type, name, ns, knownTypes.Union(operation.KnownTypes).ToList());
         }
     }
 
