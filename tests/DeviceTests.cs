@@ -100,9 +100,10 @@ namespace Fdt1DtmHost.Tests
                 client.Callbacks.WaitFor("OnParameterChanged", a => (string)a[0] == tag && (string)a[1] == "Unit");
                 client.Callbacks.WaitFor("OnInstanceDataStateChanged", a => (string)a[0] == tag && (InstanceDataState)a[1] == InstanceDataState.Modified);
 
+                var canceller = client.Open<IFADeviceServices>("FADeviceServices");
                 Guid running = Guid.NewGuid();
                 IAsyncResult cancelled = services.BeginExecuteCommand(client.SessionId, tag, id("Upload"), null, running, null, null);
-                client.Open<IFADeviceServices>("FADeviceServices").CancelExecuteCommand(running);
+                canceller.CancelExecuteCommand(running);
                 Assert.False(services.EndExecuteCommand(cancelled).Succeeded);
 
                 services.EndExecuteCommand(services.BeginExecuteCommand(client.SessionId, tag, id("Print"), null, Guid.NewGuid(), null, null));

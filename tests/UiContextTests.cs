@@ -79,9 +79,10 @@ namespace Fdt1DtmHost.Tests
                 devices.EndConnect(devices.BeginConnect(client.SessionId, tag, null, null));
                 client.Callbacks.WaitFor("OnFunctionChangedEvent", a => (string)a[0] == tag && ((FunctionInfo)a[1]).Functions.Count == 4);
                 FunctionItem upload = ui.GetFunctions(tag, true).Functions.Single(f => f.Label == "Upload");
+                var canceller = client.Open<IDtmUiContextFunctionsServices>("DtmUiContextFunctionsServices");
                 ui.ExecuteFunction(tag, Guid.NewGuid(), upload, false);
                 Guid uploading = (Guid)client.Callbacks.WaitFor("OnExecuteCommandStartedEvent", a => (Guid)a[1] != printing)[1];
-                client.Open<IDtmUiContextFunctionsServices>("DtmUiContextFunctionsServices").CancelExecuteCommand(tag, uploading);
+                canceller.CancelExecuteCommand(tag, uploading);
                 Assert.False(((FunctionResult)client.Callbacks.WaitFor("OnExecuteCommandFinishedEvent", a => (Guid)a[1] == uploading)[2]).Succeeded);
             }
         }
