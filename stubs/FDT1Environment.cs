@@ -78,7 +78,7 @@ namespace FA.FDT1Environment
             FDT1PersistencyServiceHandler = new FDT1PersistencyServiceHandler(this);
         }
 
-        /// <summary>The device-services callback of the session, or a sink when none is registered.</summary>
+        /// <summary>The device-services callback of the session; null until a device services client registers.</summary>
         internal IFADeviceServicesCallback DeviceCallback
         {
             get { return FDT1ServiceCallBacks.FADeviceServicesCallback; }
@@ -192,7 +192,7 @@ namespace FA.FDT1Environment
             return dtm;
         }
 
-        internal PreparedInstance PreparedInstance(string uniqueDeviceTag)
+        internal PreparedInstance GetPrepared(string uniqueDeviceTag)
         {
             lock (prepared)
             {
@@ -250,7 +250,7 @@ namespace FA.FDT1Environment
 
         public IAsyncResult BeginLoadInstance(Guid sessionId, string uniqueDeviceTag, AsyncCallback callback, object asyncState)
         {
-            PreparedInstance instance = PreparedInstance(uniqueDeviceTag);
+            PreparedInstance instance = GetPrepared(uniqueDeviceTag);
             if (instance == null)
             {
                 throw FDTEnvironment.Error("The instance {0} was not prepared for loading.", uniqueDeviceTag);
@@ -484,6 +484,7 @@ namespace FA.FDT1Environment
             var parameters = dtm.Instance.Parameters.ToList();
             for (int i = 0; i < parameters.Count; i++)
             {
+                // Reading a parameter from the device takes a while; a cancel lands between two of them.
                 Thread.Sleep(200);
                 if (IsCancelled(transactionId))
                 {

@@ -424,7 +424,7 @@ namespace FA.FDT1Environment
 
         public IAsyncResult BeginSaveData(Guid sessionId, string uniqueDeviceTag, string recordName, FAPersistentData faPersistentData, InstanceDataType persistencyType, string recordIdToOverwrite, AsyncCallback callback, object asyncState)
         {
-            PreparedInstance instance = environment.FDT1DevInstanceServiceHandler.PreparedInstance(uniqueDeviceTag);
+            PreparedInstance instance = environment.FDT1DevInstanceServiceHandler.GetPrepared(uniqueDeviceTag);
             if (instance == null)
             {
                 throw FDTEnvironment.Error("The instance {0} is unknown.", uniqueDeviceTag);

@@ -162,6 +162,7 @@ namespace FA.Fdt1DtmContextManagement.DtmUiManager
         public FAStatusItem GetDataSourceStatusItem(Guid invokeId)
         {
             GetOpenUi(invokeId);
+            // The DTM offers its device commands (more than the print) only while connected.
             bool online = GetFunctions(true).Functions.Count(f => !(f is UiFunction)) > 1;
             return new FAStatusItem { Name = "DataSource", Value = online ? "Device" : "Instance data" };
         }

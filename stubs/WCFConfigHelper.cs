@@ -195,15 +195,8 @@ namespace FA.CommonUtil
         {
         }
 
-        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state)
-        {
-            return Pending.Run(callback, state, () => null);
-        }
-
-        protected override void OnEndOpen(IAsyncResult result)
-        {
-            Pending.End(result);
-        }
+        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+        protected override void OnEndOpen(IAsyncResult result) { throw new NotSupportedException(); }
     }
 
     internal class PipeListener : ChannelListenerBase<IDuplexSessionChannel>
@@ -369,25 +362,10 @@ namespace FA.CommonUtil
             OnClose(TimeSpan.Zero);
         }
 
-        protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
-        {
-            return Pending.Run(callback, state, () => { OnClose(timeout); return null; });
-        }
-
-        protected override void OnEndClose(IAsyncResult result)
-        {
-            Pending.End(result);
-        }
-
-        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state)
-        {
-            return Pending.Run(callback, state, () => { OnOpen(timeout); return null; });
-        }
-
-        protected override void OnEndOpen(IAsyncResult result)
-        {
-            Pending.End(result);
-        }
+        protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+        protected override void OnEndClose(IAsyncResult result) { throw new NotSupportedException(); }
+        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+        protected override void OnEndOpen(IAsyncResult result) { throw new NotSupportedException(); }
     }
 
     /// <summary>One end of a duplex session: length-prefixed encoded messages over a Unix domain socket.</summary>
@@ -655,25 +633,10 @@ namespace FA.CommonUtil
             OnClose(TimeSpan.Zero);
         }
 
-        protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
-        {
-            return Pending.Run(callback, state, () => { OnClose(timeout); return null; });
-        }
-
-        protected override void OnEndClose(IAsyncResult result)
-        {
-            Pending.End(result);
-        }
-
-        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state)
-        {
-            return Pending.Run(callback, state, () => { OnOpen(timeout); return null; });
-        }
-
-        protected override void OnEndOpen(IAsyncResult result)
-        {
-            Pending.End(result);
-        }
+        protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+        protected override void OnEndClose(IAsyncResult result) { throw new NotSupportedException(); }
+        protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+        protected override void OnEndOpen(IAsyncResult result) { throw new NotSupportedException(); }
 
         #region Not called by Mono's WCF
         public IAsyncResult BeginReceive(AsyncCallback callback, object state) { throw new NotSupportedException(); }
