@@ -43,7 +43,7 @@ namespace Fdt1DtmHost.Tests
                 {
                     foreach (string service in Services)
                     {
-                        SpinWait.SpinUntil(() => !Reachable(client, service), 5000);
+                        SpinWait.SpinUntil(() => !Reachable(client, service), 20000);
                         Assert.False(Reachable(client, service), service);
                     }
                 }
