@@ -31,15 +31,12 @@ namespace Fdt1DtmHost.Tests
             {
                 var engineering = client.Open<IFAEngineeringServices>("FAEngineeringServices");
                 engineering.Initialize(client.SessionId);
-                var logger = client.Open<IFALoggerServices>("FALoggerServices");
-                logger.Initialize(client.SessionId);
                 Guid projectId = NewPlant(client, engineering);
                 Assert.True(engineering.RenameProject(client.SessionId, projectId, "Plant"));
                 foreach (string tag in new[] { "gw", "d1", "d2" })
                 {
                     client.Callbacks.WaitFor("OnProjectItemAdded", a => (Guid)a[0] == projectId && ((ProjectItem)a[2]).UniqueDeviceTag == tag);
                 }
-                client.Callbacks.WaitFor("BLAuditTrailLogReceived", a => (string)a[0] == "d1" && ((string)a[1]).Contains("added"));
 
                 Assert.Equal("Label of d1", engineering.GetProjectItem(client.SessionId, "d1").Label);
                 Assert.Equal(new[] { "ch1" }, engineering.GetChannelInfos(client.SessionId, "gw").ChannelIds);
@@ -56,8 +53,19 @@ namespace Fdt1DtmHost.Tests
                 Guid copyId = engineering.EndSaveProjectAs(engineering.BeginSaveProjectAs(client.SessionId, projectId, "Plant copy", null, null));
                 Assert.NotEqual(projectId, copyId);
                 Assert.True(engineering.UnloadProject(client.SessionId, copyId));
+            }
+        }
 
-                // The device operations reach the logger client as BL trace entries.
+        [Fact]
+        public void LoggerReceivesTheBLAuditAndTraceEntries()
+        {
+            using (var client = new Client())
+            {
+                client.Open<IFALoggerServices>("FALoggerServices").Initialize(client.SessionId);
+                var engineering = client.Open<IFAEngineeringServices>("FAEngineeringServices");
+                engineering.Initialize(client.SessionId);
+                NewPlant(client, engineering);
+                client.Callbacks.WaitFor("BLAuditTrailLogReceived", a => (string)a[0] == "d1" && (string)a[1] == "Device Label of d1 added");
                 client.LoadDevice("d1");
                 client.Callbacks.WaitFor("BLTraceLogReceived", a => (string)a[0] == "d1" && (string)a[1] == "Instance loaded");
             }
