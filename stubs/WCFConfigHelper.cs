@@ -99,7 +99,8 @@ namespace FA.CommonUtil
             return element.CreateMessageEncoderFactory().Encoder;
         }
 
-        internal static EndPoint SocketEndPoint(Uri uri)
+        /// <summary>The socket file of a net.pipe address: its host and path, in the temp folder, under the socket path limit.</summary>
+        internal static string SocketPath(Uri uri)
         {
             string name = (uri.Host + uri.AbsolutePath).TrimEnd('/').Replace('/', '_');
             string path = Path.Combine(Path.GetTempPath(), "np-" + name);
@@ -108,13 +109,13 @@ namespace FA.CommonUtil
                 byte[] hash = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(name));
                 path = Path.Combine(Path.GetTempPath(), "np-" + BitConverter.ToString(hash).Replace("-", string.Empty));
             }
-            Type endPointType = Type.GetType("Mono.Unix.UnixEndPoint, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
-            return (EndPoint)Activator.CreateInstance(endPointType, path);
+            return path;
         }
 
-        internal static string SocketPath(EndPoint endPoint)
+        internal static EndPoint SocketEndPoint(string path)
         {
-            return (string)endPoint.GetType().GetProperty("Filename").GetValue(endPoint, null);
+            Type endPointType = Type.GetType("Mono.Unix.UnixEndPoint, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+            return (EndPoint)Activator.CreateInstance(endPointType, path);
         }
     }
 
@@ -222,11 +223,10 @@ namespace FA.CommonUtil
         protected override void OnOpen(TimeSpan timeout)
         {
             GuardDispatcher();
-            EndPoint endPoint = UnixPipeTransportElement.SocketEndPoint(uri);
-            path = UnixPipeTransportElement.SocketPath(endPoint);
+            path = UnixPipeTransportElement.SocketPath(uri);
             File.Delete(path);
             socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-            socket.Bind(endPoint);
+            socket.Bind(UnixPipeTransportElement.SocketEndPoint(path));
             socket.Listen(64);
             new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
@@ -412,7 +412,7 @@ namespace FA.CommonUtil
                 socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
                 try
                 {
-                    socket.Connect(UnixPipeTransportElement.SocketEndPoint(Via));
+                    socket.Connect(UnixPipeTransportElement.SocketEndPoint(UnixPipeTransportElement.SocketPath(Via)));
                 }
                 catch (SocketException ex)
                 {
