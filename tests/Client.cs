@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
@@ -92,6 +94,26 @@ namespace Fdt1DtmHost.Tests
                 new FADtmInfo { ProgId = dtmProgId }, new FAInstanceConfig(), new FAInstanceDataInfo { Parameters = parameters }, null, null));
             devices.EndLoadInstance(devices.BeginLoadInstance(SessionId, tag, null, null));
             return devices;
+        }
+
+        /// <summary>A session of another client that initializes the service, then ends.</summary>
+        public static void Ended<T>(string service, Action<T> initialize)
+        {
+            using (var gone = new Client(register: false))
+            {
+                initialize(gone.Open<T>(service));
+            }
+        }
+
+        /// <summary>What the host logs (its Logger writes to Trace) while the action runs.</summary>
+        public static string HostLog(Action action)
+        {
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            try { action(); }
+            finally { Trace.Listeners.Remove(listener); }
+            return log.ToString();
         }
 
         public void Dispose()

@@ -24,8 +24,10 @@ namespace Fdt1DtmHost.Tests
         {
             using (var client = new Client())
             {
+                Client.Ended<IFADevInstanceMgmt>("FADevInstanceMgmt", ended => ended.Initialize(client.SessionId));
                 string tag = NewTag();
                 var devices = client.LoadDevice(tag);
+                devices.Initialize(client.SessionId);
                 Assert.NotNull(Fdt1DtmHostEnvironment.Instance.DtmContextManager.GetDtmContext(tag));
                 Assert.Equal("PT-100", devices.GetTypeInfo(client.SessionId, tag).TypeId);
                 Assert.Equal("Acme.PressureDtm", devices.EndGetDtmContextInfo(devices.BeginGetDtmContextInfo(client.SessionId, tag, Client.PressureType, null, null)).ProgId);
@@ -33,7 +35,7 @@ namespace Fdt1DtmHost.Tests
                 devices.EndReloadInstance(devices.BeginReloadInstance(client.SessionId, tag, new FAInstanceDataInfo(), new FADtmInfo { ProgId = "Acme.PressureDtm2" }, null, null));
                 Assert.Equal("Acme.PressureDtm2", devices.EndGetDtmContextInfo(devices.BeginGetDtmContextInfo(client.SessionId, tag, Client.PressureType, null, null)).ProgId);
 
-                devices.EndConnect(devices.BeginConnect(client.SessionId, tag, null, null));
+                string log = Client.HostLog(() => devices.EndConnect(devices.BeginConnect(client.SessionId, tag, null, null)));
                 client.Callbacks.WaitFor("OnCommunicationInProgress", a => (string)a[0] == tag && (bool)a[1]);
                 client.Callbacks.WaitFor("OnCommunicationLinkStatusChanged", a => (string)a[0] == tag && (bool)a[1]);
                 client.Callbacks.WaitFor("OnPresentationStateChanged", a => (string)a[0] == tag && (OnlineState)a[1] == OnlineState.Online);
@@ -42,6 +44,9 @@ namespace Fdt1DtmHost.Tests
                 devices.EndDisconnect(devices.BeginDisconnect(client.SessionId, tag, null, null));
                 client.Callbacks.WaitFor("OnCommunicationLinkStatusChanged", a => (string)a[0] == tag && !(bool)a[1]);
                 client.Callbacks.WaitFor("OnPresentationStateChanged", a => (string)a[0] == tag && (OnlineState)a[1] == OnlineState.Offline);
+                // Each event once, for the live session only: a second Initialize and an ended session add no handler.
+                Assert.Equal(2, client.Callbacks.Count("OnCommunicationLinkStatusChanged"));
+                Assert.DoesNotContain("[Error] FA.ServiceClients", log);
 
                 devices.EndUnloadInstance(devices.BeginUnloadInstance(client.SessionId, tag, null, null));
                 Assert.Null(Fdt1DtmHostEnvironment.Instance.DtmContextManager.GetDtmContext(tag));

@@ -61,11 +61,13 @@ namespace Fdt1DtmHost.Tests
         {
             using (var client = new Client())
             {
+                Client.Ended<IFALoggerServices>("FALoggerServices", ended => ended.Initialize(client.SessionId));
                 client.Open<IFALoggerServices>("FALoggerServices").Initialize(client.SessionId);
                 var engineering = client.Open<IFAEngineeringServices>("FAEngineeringServices");
                 engineering.Initialize(client.SessionId);
-                NewPlant(client, engineering);
+                string log = Client.HostLog(() => NewPlant(client, engineering));
                 client.Callbacks.WaitFor("BLAuditTrailLogReceived", a => (string)a[0] == "d1" && (string)a[1] == "Device Label of d1 added");
+                Assert.DoesNotContain("[Error] FA.ServiceClients", log);
                 client.LoadDevice("d1");
                 client.Callbacks.WaitFor("BLTraceLogReceived", a => (string)a[0] == "d1" && (string)a[1] == "Instance loaded");
             }

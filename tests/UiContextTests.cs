@@ -119,6 +119,7 @@ namespace Fdt1DtmHost.Tests
         {
             using (var client = new Client())
             {
+                Client.Ended<IFAPresentationViewServices>("FAPresentationViewServices", ended => ended.Initialize(client.SessionId, true));
                 client.Open<IFAPresentationViewServices>("FAPresentationViewServices").Initialize(client.SessionId, true);
                 string tag = NewTag();
                 var devices = client.LoadDevice(tag);
@@ -128,7 +129,7 @@ namespace Fdt1DtmHost.Tests
                 Func<string, object, FunctionResult> run = (label, input) => services.EndExecuteCommand(services.BeginExecuteCommand(client.SessionId, tag,
                     services.GetFunctionInfos(client.SessionId, tag).Functions.Single(f => f.Label == label).FunctionId, input, Guid.NewGuid(), null, null));
 
-                run("Upload", null);
+                Assert.DoesNotContain("[Error] FA.ServiceClients", Client.HostLog(() => run("Upload", null)));
                 client.Callbacks.WaitFor("ShowProgress", a => (string)a[0] == tag);
                 client.Callbacks.WaitFor("UpdateProgress", a => (Guid)a[0] == client.Callbacks.ProgressId && ((FA.FAProgressInfo)a[1]).Percent == 100);
 

@@ -15,7 +15,7 @@ namespace Fdt1DtmHost.Dispatcher
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession,
                      ConcurrencyMode = ConcurrencyMode.Multiple,
                      MaxItemsInObjectGraph = Int32.MaxValue)]
-    public class DeviceInstanceMgmtServicesDispatcher : ServiceDispatcher, IFADevInstanceMgmt
+    public class DeviceInstanceMgmtServicesDispatcher : ServiceDispatcher, IFADevInstanceMgmt, IDisposable
     {
         #region Constructor
         public DeviceInstanceMgmtServicesDispatcher()
@@ -41,10 +41,24 @@ namespace Fdt1DtmHost.Dispatcher
             deviceInstanceManagement =
                 Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1DevInstanceServiceHandler;
 
-            //Subscribe for events
+            //Subscribe for events, once however often the session initializes
+            Dispose();
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.CommunicationInProgressEvent += new CommunicationInProgressHandler(OnCommunicationInProgressEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.CommunicationSetEvent += new CommunicationSetHandler(OnCommunicationSetEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.PresentationStateChangedEvent += new PresentationStateChangedHandler(OnPresentationStateChangedEvent);
+        }
+
+        /// <summary>
+        /// Unsubscribes from the events when the session ends, so that they no longer reach its callback.
+        /// </summary>
+        public void Dispose()
+        {
+            if (deviceInstanceManagement != null)
+            {
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.CommunicationInProgressEvent -= new CommunicationInProgressHandler(OnCommunicationInProgressEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.CommunicationSetEvent -= new CommunicationSetHandler(OnCommunicationSetEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.DtmConnectionManagement.PresentationStateChangedEvent -= new PresentationStateChangedHandler(OnPresentationStateChangedEvent);
+            }
         }
 
         public IAsyncResult BeginCheckAndPrepareLoad(Guid sessionId, string uniqueDeviceTag, string deviceDisplayLabel, 

@@ -14,7 +14,7 @@ namespace Fdt1DtmHost.Dispatcher
     /// Engineering Services abstract layer
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, MaxItemsInObjectGraph = Int32.MaxValue)]
-    public class EngineeringServicesDispatcher : ServiceDispatcher, IFAEngineeringServices
+    public class EngineeringServicesDispatcher : ServiceDispatcher, IFAEngineeringServices, IDisposable
     {
         /// <summary>
         /// FAEngineering service proxy
@@ -39,9 +39,24 @@ namespace Fdt1DtmHost.Dispatcher
             Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1ServiceCallBacks.FAEngineeringServicesCallback = engineeringServicesCallback;            
             engineeringServices = Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1EngineeringServicesHandler;
 
+            // Subscribe for events, once however often the session initializes
+            Dispose();
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemAddedEvent += new FA.ServiceClients.ProjectItemAddedDelegate(this.OnProjectItemAddedEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemModifiedEvent += new FA.ServiceClients.ProjectItemModifiedDelegate(this.OnProjectItemModifiedEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemRemovedEvent += new FA.ServiceClients.ProjectItemRemovedDelegate(this.OnProjectItemRemovedEvent);
+        }
+
+        /// <summary>
+        /// Unsubscribes from the events when the session ends, so that they no longer reach its callback.
+        /// </summary>
+        public void Dispose()
+        {
+            if (engineeringServices != null)
+            {
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemAddedEvent -= new FA.ServiceClients.ProjectItemAddedDelegate(this.OnProjectItemAddedEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemModifiedEvent -= new FA.ServiceClients.ProjectItemModifiedDelegate(this.OnProjectItemModifiedEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.ProjectEngineering.ProjectItemRemovedEvent -= new FA.ServiceClients.ProjectItemRemovedDelegate(this.OnProjectItemRemovedEvent);
+            }
         }
               
         /// <summary>

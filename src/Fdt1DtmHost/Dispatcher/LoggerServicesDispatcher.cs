@@ -8,7 +8,7 @@ using Logging;
 namespace Fdt1DtmHost.Dispatcher
 {
     [ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.PerSession, ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Multiple, MaxItemsInObjectGraph = Int32.MaxValue)]
-    public class LoggerServicesDispatcher : IFALoggerServices
+    public class LoggerServicesDispatcher : IFALoggerServices, IDisposable
     {
         private IFALoggerServiceCallback callback;
         private Guid sessionId;
@@ -18,8 +18,22 @@ namespace Fdt1DtmHost.Dispatcher
             callback = OperationContext.Current.GetCallbackChannel<IFALoggerServiceCallback>();  
 
             Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1ServiceCallBacks.FALoggerServiceCallback = callback;
+            // Subscribe for events, once however often the session initializes
+            Dispose();
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameLogger.BLAuditLogReceivedHandlerEvent += OnBLAuditLogReceivedHandlerEvent;
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameLogger.BLTraceLogReceivedHandlerEvent += OnBLTraceLogReceivedHandlerEvent;
+        }
+
+        /// <summary>
+        /// Unsubscribes from the events when the session ends, so that they no longer reach its callback.
+        /// </summary>
+        public void Dispose()
+        {
+            if (callback != null)
+            {
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameLogger.BLAuditLogReceivedHandlerEvent -= OnBLAuditLogReceivedHandlerEvent;
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameLogger.BLTraceLogReceivedHandlerEvent -= OnBLTraceLogReceivedHandlerEvent;
+            }
         }
         public void WriteUiAuditLog(Guid sessionId, string DBKey, AuditTrailLoggerInfo auditTrailLoggerInfo)
         {

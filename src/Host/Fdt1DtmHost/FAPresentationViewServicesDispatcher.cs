@@ -11,7 +11,7 @@ namespace Fdt1DtmHost.Dispatcher
 {
     /// <summary>   FA presentation view services dispatcher. </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, MaxItemsInObjectGraph = int.MaxValue)]
-    public class FAPresentationViewServicesDispatcher : IFAPresentationViewServices
+    public class FAPresentationViewServicesDispatcher : IFAPresentationViewServices, IDisposable
     {
         private IFAPresentationViewServicesCallback callback;
 
@@ -24,12 +24,30 @@ namespace Fdt1DtmHost.Dispatcher
 
             Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1ServiceCallBacks.FAPresentationViewServicesCallback = this.callback;
 
+            // Subscribe for events, once however often the session initializes
+            Dispose();
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.CloseNonModalUiEvent += new CloseNonModalUiHandler(OnCloseNonModalUiEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.OpenModalUiEvent += new OpenModalUiHandler(OnOpenModalUiEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.OpenNonModalUiEvent += new OpenNonModalUiHandler(OnOpenNonModalUiEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.ShowMessageBoxEvent += new ShowMessageBoxHandler(OnShowMessageBoxEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.ShowProgressEvent += new ShowProgressHandler(OnShowProgressEvent);
             Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.UpdateProgressEvent += new UpdateProgressHandler(OnUpdateProgressEvent);
+        }
+
+        /// <summary>
+        /// Unsubscribes from the events when the session ends, so that they no longer reach its callback.
+        /// </summary>
+        public void Dispose()
+        {
+            if (this.callback != null)
+            {
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.CloseNonModalUiEvent -= new CloseNonModalUiHandler(OnCloseNonModalUiEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.OpenModalUiEvent -= new OpenModalUiHandler(OnOpenModalUiEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.OpenNonModalUiEvent -= new OpenNonModalUiHandler(OnOpenNonModalUiEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.ShowMessageBoxEvent -= new ShowMessageBoxHandler(OnShowMessageBoxEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.ShowProgressEvent -= new ShowProgressHandler(OnShowProgressEvent);
+                Fdt1DtmHostEnvironment.Instance.RemoteServiceClientProvider.FrameEvents.UpdateProgressEvent -= new UpdateProgressHandler(OnUpdateProgressEvent);
+            }
         }
 
         public void EnableFrameUi(Guid sessionId, bool isEnableFrameUi)
