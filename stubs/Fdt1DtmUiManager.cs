@@ -201,7 +201,7 @@ namespace FA.Fdt1DtmContextManagement.DtmUiManager
             }
             ExecuteCommandFinishedEvent?.Invoke(transactionId, result, status);
             string report;
-            if (result.Parameters != null && result.Parameters.TryGetValue("Report", out report))
+            if (result != null && result.Parameters != null && result.Parameters.TryGetValue("Report", out report))
             {
                 string path = Path.Combine(Path.GetTempPath(), string.Format("{0}-{1}.txt", uniqueDeviceTag, transactionId));
                 File.WriteAllText(path, report);

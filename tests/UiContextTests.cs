@@ -103,6 +103,22 @@ namespace Fdt1DtmHost.Tests
         }
 
         [Fact]
+        public void CommandFinishesWhenTheDeviceServicesClientHasGone()
+        {
+            using (var client = new Client())
+            {
+                var ui = client.Open<IDtmUiContextFunctionsServices>("DtmUiContextFunctionsServices");
+                ui.Initialize(client.SessionId);
+                Client.Ended<IFADeviceServices>("FADeviceServices", ended => ended.Initialize(client.SessionId));
+                string tag = NewTag();
+                client.LoadDevice(tag);
+                ui.ExecuteFunction(tag, Guid.NewGuid(), ui.GetFunctions(tag, false).Functions.Single(f => f.Label == "Print"), false);
+                Guid printing = (Guid)client.Callbacks.WaitFor("OnExecuteCommandStartedEvent", a => (string)a[0] == tag)[1];
+                Assert.Null(client.Callbacks.WaitFor("OnExecuteCommandFinishedEvent", a => (Guid)a[1] == printing)[2]);
+            }
+        }
+
+        [Fact]
         public void DeviceWithoutDtmContextFaults()
         {
             using (var client = new Client())

@@ -6,6 +6,7 @@ using Fdt.Common.DataTypes;
 using Fdt.Dtm.Functions;
 using FAService;
 using System.ServiceModel;
+using Logging;
 
 namespace Fdt1DtmHost.Handler
 {
@@ -47,12 +48,28 @@ namespace Fdt1DtmHost.Handler
             Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1DeviceServicesHandler.BeginExecuteCommand(Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.SessionID, uniqueDeviceTag, functionId, inputParameters, transactionId,
                            new AsyncCallback((ar) =>
                            {
-                               Fdt.Dtm.Functions.FunctionResult retVal = Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1DeviceServicesHandler.EndExecuteCommand(ar);
-
-                               if (executeCommandNotificationHandler != null)
+                               // A failed command finishes without a result; nothing may escape this pool thread.
+                               Fdt.Dtm.Functions.FunctionResult retVal = null;
+                               try
                                {
-                                   FAOperationStatusInfo status = new FAOperationStatusInfo();
-                                   executeCommandNotificationHandler(uniqueDeviceTag, transactionId, retVal, status);
+                                   retVal = Fdt1DtmHostEnvironment.Instance.Fdt1ServicesEnvironment.FDT1DeviceServicesHandler.EndExecuteCommand(ar);
+                               }
+                               catch (Exception ex)
+                               {
+                                   Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("Failed to execute command : {0}", ex.Message), "DeviceServiceHandler", "ExecuteCommand()");
+                               }
+
+                               try
+                               {
+                                   if (executeCommandNotificationHandler != null)
+                                   {
+                                       FAOperationStatusInfo status = new FAOperationStatusInfo();
+                                       executeCommandNotificationHandler(uniqueDeviceTag, transactionId, retVal, status);
+                                   }
+                               }
+                               catch (Exception ex)
+                               {
+                                   Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("Failed to notify the executed command : {0}", ex.Message), "DeviceServiceHandler", "ExecuteCommand()");
                                }
                            }), null);
             return transactionId;
