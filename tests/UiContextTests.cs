@@ -103,6 +103,29 @@ namespace Fdt1DtmHost.Tests
         }
 
         [Fact]
+        public void DisplayReachesItsOwnPluginAfterAFailedExecutionAndACommand()
+        {
+            using (var client = new Client())
+            {
+                var ui = client.Open<IDtmUiContextFunctionsServices>("DtmUiContextFunctionsServices");
+                ui.Initialize(client.SessionId);
+                client.Open<IFADeviceServices>("FADeviceServices").Initialize(client.SessionId);
+                string tag = NewTag();
+                client.LoadDevice(tag);
+                FunctionItem parameterize = ui.GetDefaultFunctionItem(tag, false, false);
+                Guid lost = Guid.NewGuid();
+                Assert.Throws<FaultException<FAOperationFault>>(() => ui.ExecuteFunction(NewTag(), lost, parameterize, false));
+                // A command sent as an executable function shows no UI, so its display handler stays subscribed.
+                int print = ui.GetFunctions(tag, true).Functions.Single(f => f.Label == "Print").FunctionId;
+                ui.ExecuteFunction(tag, Guid.NewGuid(), new ExecutableFunction { FunctionId = print, Label = "Print" }, false);
+
+                Guid pluginId;
+                Display(client, ui, tag, parameterize, false, out pluginId);
+                Assert.False(PluginHost.Instance.Controls.ContainsKey(lost));
+            }
+        }
+
+        [Fact]
         public void CommandFinishesWhenTheDeviceServicesClientHasGone()
         {
             using (var client = new Client())

@@ -143,25 +143,51 @@ namespace Fdt1DtmHost.Dispatcher
                 IDtmContextFunctions dtmContext = GetDtmContextFunction(uniqueDeviceTag);
 
                 ExecutableFunction function = functionItem as ExecutableFunction;
-                if (function != null)
+                ExecutedFunction executedFunction = null;
+                try
                 {
+                    if (function != null)
+                    {
+                        executedFunction = new ExecutedFunction(function.FunctionId, uniqueDeviceTag, uiPluginId);
+                        lock (this.executedFunctions)
+                        {
+                            this.executedFunctions.Add(executedFunction);
+                        }
+
+                        if (isModal)
+                        {
+                            dtmContext.DisplayModalUiFunctionEvent += new DisplayModalUiFunctionEventHandler(OnDisplayModalUiFunctionEvent);
+                        }
+                        else
+                        {
+                            dtmContext.DisplayNonModalUiFunctionEvent += new DisplayNonModalUiFunctionEventHandler(OnDisplayNonModalUiFunctionEvent);
+                        }
+                    }
+
+                    dtmContext.ExecuteFunction(functionItem, isModal);
+                }
+                catch
+                {
+                    // A function that failed shows no UI: forget it, so that it does not take a later display.
+                    bool isPending;
                     lock (this.executedFunctions)
                     {
-                        this.executedFunctions.Add(
-                            new ExecutedFunction(function.FunctionId, uniqueDeviceTag, uiPluginId));
+                        isPending = this.executedFunctions.Remove(executedFunction);
                     }
 
-                    if (isModal)
+                    if (isPending && dtmContext != null)
                     {
-                        dtmContext.DisplayModalUiFunctionEvent += new DisplayModalUiFunctionEventHandler(OnDisplayModalUiFunctionEvent);
+                        if (isModal)
+                        {
+                            dtmContext.DisplayModalUiFunctionEvent -= new DisplayModalUiFunctionEventHandler(OnDisplayModalUiFunctionEvent);
+                        }
+                        else
+                        {
+                            dtmContext.DisplayNonModalUiFunctionEvent -= new DisplayNonModalUiFunctionEventHandler(OnDisplayNonModalUiFunctionEvent);
+                        }
                     }
-                    else
-                    {
-                        dtmContext.DisplayNonModalUiFunctionEvent += new DisplayNonModalUiFunctionEventHandler(OnDisplayNonModalUiFunctionEvent);
-                    }
+                    throw;
                 }
-
-                dtmContext.ExecuteFunction(functionItem, isModal);
             }
             catch (FaultException<FAService.FaultContracts.FAOperationFault> ex)
             {
@@ -563,8 +589,17 @@ namespace Fdt1DtmHost.Dispatcher
         {
             ExecutableFunction function = dtmUiFunction as ExecutableFunction;
 
-            ExecutedFunction executedFunction =
-                this.executedFunctions.Find((f => f.FunctionId == function.FunctionId && !f.IsSetToHandler));
+            ExecutedFunction executedFunction;
+            lock (this.executedFunctions)
+            {
+                executedFunction = this.executedFunctions.Find((f => f.FunctionId == function.FunctionId && !f.IsSetToHandler));
+            }
+
+            // The handler runs once for each function executed on this device; only one of them is displayed now.
+            if (executedFunction == null)
+            {
+                return;
+            }
 
             SetUiControlToPlugin(dtmUiControl, executedFunction.UiPluginId);
 
@@ -587,8 +622,17 @@ namespace Fdt1DtmHost.Dispatcher
         {
             ExecutableFunction function = dtmUiFunction as ExecutableFunction;
 
-            ExecutedFunction executedFunction =
-                this.executedFunctions.Find((f => f.FunctionId == function.FunctionId && !f.IsSetToHandler));
+            ExecutedFunction executedFunction;
+            lock (this.executedFunctions)
+            {
+                executedFunction = this.executedFunctions.Find((f => f.FunctionId == function.FunctionId && !f.IsSetToHandler));
+            }
+
+            // The handler runs once for each function executed on this device; only one of them is displayed now.
+            if (executedFunction == null)
+            {
+                return;
+            }
             SetUiControlToPlugin(dtmUiControl, executedFunction.UiPluginId);
 
             this.callback.OnDisplayModalUiFunctionEvent(executedFunction.UniqueDeviceTag, executedFunction.UiPluginId, 
