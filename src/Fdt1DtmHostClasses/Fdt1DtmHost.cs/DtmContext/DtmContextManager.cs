@@ -33,13 +33,16 @@ namespace Fdt1DtmHost.DtmContext
         /// <param name="uniqueDeviceTag">The unique devcie tag of DTM.</param>
         internal IFdt1DtmContext CreateDtmContext(string uniqueDeviceTag)
         {
-            var dtmContext = GetDtmContext(uniqueDeviceTag);
-            if (dtmContext == null)
+            lock (dtmContextDict)
             {
-                dtmContext = new DtmContext(uniqueDeviceTag);
-                AddDtmContext(uniqueDeviceTag, dtmContext);
+                var dtmContext = GetDtmContext(uniqueDeviceTag);
+                if (dtmContext == null)
+                {
+                    dtmContext = new DtmContext(uniqueDeviceTag);
+                    AddDtmContext(uniqueDeviceTag, dtmContext);
+                }
+                return dtmContext;
             }
-            return dtmContext;
         }
 
         /// <summary>
@@ -50,7 +53,10 @@ namespace Fdt1DtmHost.DtmContext
         internal IFdt1DtmContext GetDtmContext(string uniqueDeviceTag)
         {
             IFdt1DtmContext dtmContext = null;
-            dtmContextDict.TryGetValue(uniqueDeviceTag, out dtmContext);
+            lock (dtmContextDict)
+            {
+                dtmContextDict.TryGetValue(uniqueDeviceTag, out dtmContext);
+            }
             return dtmContext;
         }
 
