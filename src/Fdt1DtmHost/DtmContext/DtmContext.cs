@@ -114,9 +114,7 @@ namespace Fdt1DtmHost.DtmContext
         {
             if (null != dtmUiContextFunctionsServicesCallback)
             {
-                Action action = null;
-                action = () => { dtmUiContextFunctionsServicesCallback.OnCloseModalUiFunctionEvent(uniqueDeviceTag, invokeId); };
-                ThreadUtility.DoEvents(action);
+                ThreadUtility.DoEvents(() => dtmUiContextFunctionsServicesCallback.OnCloseModalUiFunctionEvent(uniqueDeviceTag, invokeId));
             }
         }
 
@@ -124,9 +122,7 @@ namespace Fdt1DtmHost.DtmContext
         {
             if (null != dtmUiContextFunctionsServicesCallback)
             {
-                Action action = null;
-                action = () => { dtmUiContextFunctionsServicesCallback.OnCloseNonModalUiFunctionEvent(uniqueDeviceTag, invokeId); };
-                ThreadUtility.DoEvents(action);
+                ThreadUtility.DoEvents(() => dtmUiContextFunctionsServicesCallback.OnCloseNonModalUiFunctionEvent(uniqueDeviceTag, invokeId));
             }
         }
 
